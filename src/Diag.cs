@@ -359,14 +359,14 @@ namespace CodMaxFps
             // The internet probe runs even when no adapter was found, and it sends 8 probes
             // against the gateway's 6. Its thresholds are looser: jitter above 8 ms and average
             // above 60 ms.
-            var wan = NetTools.Measure("1.1.1.1", 8);
+            var wan = NetTools.Measure(PingHost(), 8);
             sb.AppendLine("  " + wan.Summary());
             if (wan.Received > 0)
             {
                 if (wan.Jitter > 8) todo.Add("Internet jitter is " + wan.Jitter.ToString("0.0") + "ms. Close downloads/streams; if it persists it is your ISP or line, not the game.");
                 if (wan.Avg > 60) todo.Add("Baseline latency to the internet is " + wan.Avg + "ms. Check you are not on a VPN/proxy and that your in-game matchmaking region is the nearest one.");
             }
-            else sb.AppendLine("  [WARN] Could not ping 1.1.1.1 - ICMP may be blocked; the game may still be fine.");
+            else sb.AppendLine("  [WARN] Could not ping " + PingHost() + " - ICMP may be blocked; the game may still be fine.");
             var hogs = NetTools.RunningHogs();
             if (hogs.Count > 0)
             {
@@ -412,7 +412,13 @@ namespace CodMaxFps
             if (!pass) todo.Add(fix);
         }
 
-        private static string ActivePlanName()
+        /// <summary>The WAN host to ping: App.config's PingHost, or 1.1.1.1 when the key is absent.</summary>
+        internal static string PingHost()
+        {
+            return System.Configuration.ConfigurationManager.AppSettings["PingHost"] ?? "1.1.1.1";
+        }
+
+        internal static string ActivePlanName()
         {
             try
             {

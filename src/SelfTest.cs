@@ -34,9 +34,8 @@ namespace CodMaxFps
             sb.AppendLine("Active interface ids: " + string.Join(", ", NetTools.ActiveInterfaceIds().ToArray()));
             sb.AppendLine("Nagle disabled: " + NetTools.NagleDisabled());
             sb.AppendLine("Bandwidth apps: " + string.Join(", ", NetTools.RunningHogs().ToArray()));
-            // The host in the label is typed separately from the argument, so changing one means
-            // changing the other.
-            sb.AppendLine("Ping 1.1.1.1: " + NetTools.Measure("1.1.1.1", 3).Summary());
+            string host = Diag.PingHost();
+            sb.AppendLine("Ping " + host + ": " + NetTools.Measure(host, 3).Summary());
             sb.AppendLine("Detected executables:");
             var found = CoDScanner.Find();
             // An empty list prints one "(none)" line; otherwise each entry gets its own line
