@@ -38,3 +38,34 @@ namespace CodMaxFps.Tests
         }
     }
 }
+
+namespace CodMaxFps.Tests
+{
+    public class FormTests
+    {
+        static System.Windows.Forms.Button Find(System.Windows.Forms.Control c, string text)
+        {
+            foreach (System.Windows.Forms.Control k in c.Controls)
+            {
+                if (k is System.Windows.Forms.Button && k.Text == text) return (System.Windows.Forms.Button)k;
+                var b = Find(k, text); if (b != null) return b;
+            }
+            return null;
+        }
+
+        [Fact]
+        public void PowerPlanButtonThenRevert()
+        {
+            Backup.Restore();
+            using (var f = new MainForm())
+            {
+                f.Show();
+                Find(f, "Use High performance power plan").PerformClick();
+                Assert.Equal("High performance", Diag.ActivePlanName());
+                Assert.Contains("POWER|SUB_PROCESSOR|PROCTHROTTLEMIN|", File.ReadAllText(Backup.FilePath));
+                Find(f, "Revert all changes").PerformClick();
+                Assert.False(Backup.Exists);
+            }
+        }
+    }
+}
