@@ -272,20 +272,23 @@ namespace CodMaxFps
             sb.AppendLine();
             sb.AppendLine("WINDOWS GAMING STATE");
             int hags = Regs.GetDword(true, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode", 0);
-            int gameMode = Regs.GetDword(false, @"Software\Microsoft\GameBar", "AutoGameModeEnabled", 0);
+            // Windows treats an absent Game Mode value as on.
+            int gameMode = Regs.GetDword(false, @"Software\Microsoft\GameBar", "AutoGameModeEnabled", 1);
             int gameDvr = Regs.GetDword(false, @"System\GameConfigStore", "GameDVR_Enabled", 1);
             int dvrCapture = Regs.GetDword(false, @"Software\Microsoft\Windows\CurrentVersion\GameDVR", "AppCaptureEnabled", 1);
             int netThr = Regs.GetDword(true, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex", 10);
             int sysResp = Regs.GetDword(true, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness", 20);
-            string plan = ActivePlanName();
+            string plan = ActivePlanName(true);
             // Each Check call writes one OK/WARN line and, on WARN, queues its fix. HAGS passes
             // only when HwSchMode is exactly 2.
             Check(sb, todo, hags == 2, "Hardware-accelerated GPU scheduling (HAGS)", "Turn HAGS on (System tab). Needs a restart.");
             Check(sb, todo, gameMode == 1, "Windows Game Mode", "Turn Game Mode on (System tab).");
             // Both DVR values must be 0 to pass.
             Check(sb, todo, gameDvr == 0 && dvrCapture == 0, "Game DVR / background recording off", "Disable Game DVR (System tab) - it silently costs frames.");
-            // A null plan name, from a failed powercfg call, counts as a failed check.
-            Check(sb, todo, plan != null && plan.IndexOf("High performance", StringComparison.OrdinalIgnoreCase) >= 0,
+            // A null plan name, from a failed powercfg call, counts as a failed check. High
+            // performance and Ultimate Performance pass by GUID, which no language changes, or by name.
+            Check(sb, todo, plan != null && Array.Exists(new[] { "8c5e7fda-e8bf-4a96-9a85-a6e23a8c635c", "e9a42b02-d5df-448d-aa00-03f14749eb61", "High performance", "Ultimate Performance" },
+                    s => plan.IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0),
                 "Power plan: High performance", "Switch the power plan to High performance (System tab).");
             // unchecked((int)0xFFFFFFFF) is -1, so this passes only when the DWORD holds all bits
             // set.
@@ -418,7 +421,7 @@ namespace CodMaxFps
             return System.Configuration.ConfigurationManager.AppSettings["PingHost"] ?? "1.1.1.1";
         }
 
-        internal static string ActivePlanName()
+        internal static string ActivePlanName(bool withGuid = false)
         {
             try
             {
@@ -435,10 +438,10 @@ namespace CodMaxFps
                     string o = p.StandardOutput.ReadToEnd();
                     p.WaitForExit(4000);
                     // Takes the text between the first "(" and the last ")": "Power Scheme GUID:
-                    // ... (High performance)" yields "High performance". Without parentheses, the
-                    // whole trimmed output is returned instead.
+                    // ... (High performance)" yields "High performance". Without parentheses, or
+                    // withGuid, the whole trimmed output is returned instead.
                     int a = o.IndexOf('('), b = o.LastIndexOf(')');
-                    if (a >= 0 && b > a) return o.Substring(a + 1, b - a - 1).Trim();
+                    if (!withGuid && a >= 0 && b > a) return o.Substring(a + 1, b - a - 1).Trim();
                     return o.Trim();
                 }
             }

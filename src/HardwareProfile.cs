@@ -233,13 +233,14 @@ namespace CodMaxFps {
 
         private static string KeyFromTitle(string title) {
             // Substring tests in order, first match wins; e.g. the title "Call of Duty: Modern
-            // Warfare (2019) / Warzone" contains "Warzone" and becomes "wz".
+            // Warfare (2019) / Warzone" contains "Warzone" and becomes "wz". HQ is tested before
+            // Warzone because the HQ title names Warzone too.
             if (title.IndexOf("Modern Warfare 4", StringComparison.OrdinalIgnoreCase) >= 0) return "mw4";
             if (title.IndexOf("Black Ops 7", StringComparison.OrdinalIgnoreCase) >= 0) return "bo7";
             if (title.IndexOf("Black Ops 6", StringComparison.OrdinalIgnoreCase) >= 0) return "bo6";
             if (title.IndexOf("Cold War", StringComparison.OrdinalIgnoreCase) >= 0) return "bocw";
-            if (title.IndexOf("Warzone", StringComparison.OrdinalIgnoreCase) >= 0) return "wz";
             if (title.IndexOf("HQ", StringComparison.OrdinalIgnoreCase) >= 0) return "hq";
+            if (title.IndexOf("Warzone", StringComparison.OrdinalIgnoreCase) >= 0) return "wz";
             return "cod";
         }
 

@@ -16,9 +16,8 @@ namespace CodMaxFps
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("CoD Max-FPS Setup - self test");
-            // The "u" format prints a trailing Z but does not convert, so this shows local time
-            // marked as if it were UTC.
-            sb.AppendLine("Time: " + DateTime.Now.ToString("u"));
+            // The "u" format prints a trailing Z but does not convert, so the time is taken in UTC.
+            sb.AppendLine("Time: " + DateTime.UtcNow.ToString("u"));
             sb.AppendLine("OS: " + Environment.OSVersion.VersionString);
             sb.AppendLine("Admin: " + Program.IsAdmin());
             sb.AppendLine("HwSchMode: " + Regs.GetDword(true, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode", -1));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Threading;
@@ -37,8 +38,12 @@ namespace CodMaxFps.Tests
             Assert.Equal(0, Tmp.RunExe("/scan", report));
             Assert.Contains("GAME DRIVE", File.ReadAllText(report));
             Assert.Contains("127.0.0.1: avg", File.ReadAllText(report));
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
             Assert.Equal(0, Tmp.RunExe("/selftest", report));
+            Environment.SetEnvironmentVariable("TZ", null);
             Assert.Contains("Checklist chars", File.ReadAllText(report));
+            string time = Array.Find(File.ReadAllLines(report), l => l.StartsWith("Time: ")).Substring(6);
+            Assert.True(Math.Abs((DateTime.ParseExact(time, "u", CultureInfo.InvariantCulture) - DateTime.UtcNow).TotalMinutes) < 5, time);
             Assert.Equal(1, Tmp.RunExe("/scan", Path.Combine(dir, "missing", "report.txt")));
         }
 
@@ -152,6 +157,9 @@ namespace CodMaxFps.Tests
         public void TweakButtonsPassReportChecksAndRevert()
         {
             Backup.Restore();
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Regs.GameBar)) k.DeleteValue("AutoGameModeEnabled", false);
+            Assert.Contains("[OK] Windows Game Mode", Report());
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Regs.GameBar)) k.SetValue("AutoGameModeEnabled", 0, RegistryValueKind.DWord);
             Assert.Contains("[WARN] Windows Game Mode", Report());
             using (var f = new MainForm())
             {
@@ -185,6 +193,8 @@ namespace CodMaxFps.Tests
                 Button(f, "Revert all changes").PerformClick();
                 Assert.Contains("Current DC Power Setting Index: 0x00000000", PowerTools.Run("powercfg", "/query SCHEME_CURRENT SUB_PROCESSOR PROCTHROTTLEMIN"));
                 Assert.False(Backup.Exists);
+                PowerTools.Run("powercfg", "/setactive e9a42b02-d5df-448d-aa00-03f14749eb61");
+                Assert.Contains("[OK] Power plan: High performance", Report());
             }
         }
 
