@@ -86,11 +86,14 @@ namespace CodMaxFps.Tests
             File.WriteAllText(exe + ".old", "left from an earlier update");
             string log = Path.Combine(Updater.StateDir, "update.log");
             if (File.Exists(log)) File.Delete(log);
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
             using (Tmp.Serve("9.9.9", File.ReadAllBytes(Tmp.Exe), 2))
                 Assert.Equal(0, Tmp.Run(exe, "/update"));
+            Environment.SetEnvironmentVariable("TZ", null);
             for (int i = 0; i < 200 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) Thread.Sleep(100);
             string[] lines = File.ReadAllLines(log);
             Assert.Contains("remote=9.9.9 available=True downloaded=True", lines[0]);
+            Assert.True(Math.Abs((DateTime.ParseExact(lines[0].Substring(0, 20), "u", CultureInfo.InvariantCulture) - DateTime.UtcNow).TotalMinutes) < 5, lines[0]);
             Assert.Contains("error=", lines[1]);
             Assert.False(File.Exists(exe + ".old"));
             Assert.Empty(Directory.GetFiles(Updater.StateDir, "*.exe"));
