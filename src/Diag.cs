@@ -137,7 +137,7 @@ namespace CodMaxFps
                 var scope = new ManagementScope("\\\\.\\root\\Microsoft\\Windows\\Storage");
                 scope.Connect();
                 using (var s = new ManagementObjectSearcher(scope,
-                    new System.Management.ObjectQuery("SELECT * FROM MSFT_PhysicalDisk")))
+                    new ObjectQuery("SELECT * FROM MSFT_PhysicalDisk")))
                 {
                     int n = 0;
                     foreach (ManagementObject m in s.Get())
