@@ -12,7 +12,7 @@ using Xunit;
 
 namespace CodMaxFps.Tests
 {
-    public class JobTests
+    public class HelperTests
     {
         [Fact]
         public void RestorePutsBackFirstValuesAndDeletesMissing()
@@ -33,20 +33,20 @@ namespace CodMaxFps.Tests
         [Fact]
         public void ReportAndSelfTestRunHeadless()
         {
-            string dir = Tmp.Dir(), report = Path.Combine(dir, "report.txt");
-            Assert.Equal(0, Tmp.RunExe("/scan", report));
+            string dir = TestHelpers.Dir(), report = Path.Combine(dir, "report.txt");
+            Assert.Equal(0, TestHelpers.RunExe("/scan", report));
             Assert.Contains("GAME DRIVE", File.ReadAllText(report));
             Assert.Contains("127.0.0.1: avg", File.ReadAllText(report));
-            Assert.Equal(0, Tmp.RunExe("/selftest", report));
+            Assert.Equal(0, TestHelpers.RunExe("/selftest", report));
             Assert.Contains("Checklist chars", File.ReadAllText(report));
-            Assert.Equal(1, Tmp.RunExe("/scan", Path.Combine(dir, "missing", "report.txt")));
+            Assert.Equal(1, TestHelpers.RunExe("/scan", Path.Combine(dir, "missing", "report.txt")));
         }
 
         [Fact]
         public void DriveBlockWarnsWhenLowOrUnreadable()
         {
             var todo = new List<string>();
-            DiskProbe.Disk d = DiskProbe.ProbeFolder(Tmp.Dir());
+            DiskProbe.Disk d = DiskProbe.ProbeFolder(TestHelpers.Dir());
             Assert.True(d.Known);
             Assert.DoesNotContain("could not be read", DiskProbe.Report("x", d, todo));
             string low = DiskProbe.Report("x", new DiskProbe.Disk { Root = "/", Total = 100, Free = 10, Known = true }, todo);
@@ -58,7 +58,7 @@ namespace CodMaxFps.Tests
         [Fact]
         public void ScannerMatchesKnownNamesAndPrefixesOnly()
         {
-            string root = Tmp.Dir();
+            string root = TestHelpers.Dir();
             foreach (string f in new[] { "a/cod.exe", "a/b/BlackOps6.exe", "a/modernwarfareX.exe", "a/notcod.exe", "a/cache/cod.exe", "a/b/c/iw8.exe" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, f)));
@@ -75,14 +75,14 @@ namespace CodMaxFps.Tests
         [Fact]
         public void UpdateSwapsRestartsAndCleansUp()
         {
-            string dir = Tmp.Dir(), exe = Path.Combine(dir, "CodMaxFps.exe");
-            File.Copy(Tmp.Exe, exe);
-            File.Copy(Tmp.Exe + ".config", exe + ".config");
+            string dir = TestHelpers.Dir(), exe = Path.Combine(dir, "CodMaxFps.exe");
+            File.Copy(TestHelpers.Exe, exe);
+            File.Copy(TestHelpers.Exe + ".config", exe + ".config");
             File.WriteAllText(exe + ".old", "left from an earlier update");
             string log = Path.Combine(Updater.StateDir, "update.log");
             if (File.Exists(log)) File.Delete(log);
-            using (Tmp.Serve("9.9.9", File.ReadAllBytes(Tmp.Exe), 2))
-                Assert.Equal(0, Tmp.Run(exe, "/update"));
+            using (TestHelpers.Serve("9.9.9", File.ReadAllBytes(TestHelpers.Exe), 2))
+                Assert.Equal(0, TestHelpers.Run(exe, "/update"));
             for (int i = 0; i < 200 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) Thread.Sleep(100);
             string[] lines = File.ReadAllLines(log);
             Assert.Contains("remote=9.9.9 available=True downloaded=True", lines[0]);
@@ -94,7 +94,7 @@ namespace CodMaxFps.Tests
         [Fact]
         public void CheckComparesVersions()
         {
-            using (Tmp.Serve("5.0.0", new byte[0], 1))
+            using (TestHelpers.Serve("5.0.0", new byte[0], 1))
             {
                 Updater.Result r = Updater.Check(true);
                 Assert.Equal("", r.Error);
@@ -106,11 +106,11 @@ namespace CodMaxFps.Tests
         [Fact]
         public void WindowOffersNewerBuild()
         {
-            using (Tmp.Serve("9.9.9", new byte[0], 1))
+            using (TestHelpers.Serve("9.9.9", new byte[0], 1))
             using (var f = new MainForm())
             {
                 f.Show();
-                Assert.True(Tmp.PumpUntil(() => Tmp.Find<Button>(f, b => b.Text == "Update to v9.9.9" && b.Visible) != null));
+                Assert.True(TestHelpers.PumpUntil(() => TestHelpers.Find<Button>(f, b => b.Text == "Update to v9.9.9" && b.Visible) != null));
             }
         }
     }
@@ -119,7 +119,7 @@ namespace CodMaxFps.Tests
     {
         static Button Button(Control f, string text)
         {
-            Button b = Tmp.Find<Button>(f, k => k.Text == text);
+            Button b = TestHelpers.Find<Button>(f, k => k.Text == text);
             for (Control c = b; c != null; c = c.Parent)
                 if (c is TabPage) ((TabControl)c.Parent).SelectedTab = (TabPage)c;
             return b;
@@ -138,11 +138,11 @@ namespace CodMaxFps.Tests
                 using (var f = new MainForm())
                 {
                     f.Show();
-                    TabControl tabs = Tmp.Find<TabControl>(f, t => true);
+                    TabControl tabs = TestHelpers.Find<TabControl>(f, t => true);
                     Assert.Equal(2, tabs.SelectedIndex);
                     Assert.Equal("System Network Report Checklist", string.Join(" ", Array.ConvertAll(new[] { 0, 1, 2, 3 }, i => tabs.TabPages[i].Text)));
-                    Assert.NotNull(Tmp.Find<TextBox>(f, t => t.Text == Checklist.Text()));
-                    Assert.True(Tmp.PumpUntil(() => Tmp.Find<TextBox>(f, t => t.Text.Contains("WINDOWS GAMING STATE")) != null));
+                    Assert.NotNull(TestHelpers.Find<TextBox>(f, t => t.Text == Checklist.Text()));
+                    Assert.True(TestHelpers.PumpUntil(() => TestHelpers.Find<TextBox>(f, t => t.Text.Contains("WINDOWS GAMING STATE")) != null));
                 }
             }
             finally { Program.StartTab = 0; Program.AutoRun = false; Program.NoUpdate = false; Environment.ExitCode = 0; }
@@ -168,7 +168,7 @@ namespace CodMaxFps.Tests
                 Assert.Equal("0", Regs.GetString(false, Regs.Mouse, "MouseThreshold2", null));
                 Assert.Equal(0, Regs.GetDword(true, Regs.DeliveryOpt, "DODownloadMode", 1));
                 Button(f, "Revert all changes").PerformClick();
-                Assert.NotNull(Tmp.Find<Label>(f, l => l.Text == "Reverted 12 setting(s)."));
+                Assert.NotNull(TestHelpers.Find<Label>(f, l => l.Text == "Reverted 12 setting(s)."));
                 Assert.Contains("[WARN] Windows Game Mode", Report());
             }
         }
@@ -193,14 +193,14 @@ namespace CodMaxFps.Tests
         public void GameExeFlagAndExclusionThenRevert()
         {
             Backup.Restore();
-            string game = Path.Combine(Tmp.Dir(), "cod.exe");
+            string game = Path.Combine(TestHelpers.Dir(), "cod.exe");
             File.WriteAllText(game, "");
             using (var f = new MainForm())
             {
                 f.Show();
                 Button(f, "Disable fullscreen optimizations").PerformClick();
-                Assert.NotNull(Tmp.Find<Label>(f, l => l.Text.StartsWith("Disable fullscreen optimizations failed: choose the game exe first")));
-                Tmp.Find<ComboBox>(f, c => true).Text = game;
+                Assert.NotNull(TestHelpers.Find<Label>(f, l => l.Text.StartsWith("Disable fullscreen optimizations failed: choose the game exe first")));
+                TestHelpers.Find<ComboBox>(f, c => true).Text = game;
                 Button(f, "Disable fullscreen optimizations").PerformClick();
                 Button(f, "Add Defender exclusion for its folder").PerformClick();
                 Assert.Equal("~ DISABLEDXMAXIMIZEDWINDOWEDMODE", Regs.GetString(false, Regs.Layers, game, null));
@@ -212,7 +212,7 @@ namespace CodMaxFps.Tests
         }
     }
 
-    static class Tmp
+    static class TestHelpers
     {
         public static readonly string Exe = typeof(Updater).Assembly.Location;
 
